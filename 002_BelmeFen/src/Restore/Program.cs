@@ -91,7 +91,7 @@ quavara /S:.\SQLExpress /D:Orchard
             // in that order.
             var connectionString = Helpers.BuildConnectionString(connectionTemplate, server, database, user, password);
 
-            Restore.RestoreAllTables(server, database, user, password, input, connectionString);
+            BelmeFen.Library.DB.Restore.RestoreAllTables(server, database, user, password, input, connectionString);
         }
     }
 }

@@ -154,7 +154,7 @@ namespace BelmeFen.Library.DB
         /// Wraps a value in double quotes so the Windows command-line parser reads it back as one
         /// argument, unchanged.
         /// </summary>
-        private static string QuoteArgument(string value)
+        internal static string QuoteArgument(string value)
         {
             if (string.IsNullOrEmpty(value))
             {

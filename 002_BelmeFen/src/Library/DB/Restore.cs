@@ -126,8 +126,16 @@ namespace BelmeFen.Library.DB
             // the same way.
             var pattern = string.IsNullOrEmpty(user) ? secureBcpPattern : insecureBcpPattern;
             // Example: server .\SQLExpress, database Orchard, table Users, directory C:\backup, no
-            // user gives Orchard.dbo.Users in "C:\backup\Users.txt" -w -T -S .\SQLExpress.
-            return string.Format(pattern, server, user, password, database, table, Helpers.GetPath(backupDirectory, table));
+            // user gives "Orchard".dbo."Users" in "C:\backup\Users.txt" -w -T -S ".\SQLExpress"; each
+            // value is quoted as Backup quotes it, so a name with a space stays one argument.
+            return string.Format(
+                pattern,
+                Backup.QuoteArgument(server),
+                Backup.QuoteArgument(user),
+                Backup.QuoteArgument(password),
+                Backup.QuoteArgument(database),
+                Backup.QuoteArgument(table),
+                Helpers.GetPath(backupDirectory, table));
         }
     }
 }
