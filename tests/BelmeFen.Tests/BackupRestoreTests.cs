@@ -15,7 +15,7 @@ namespace BelmeFen.Tests
     /// </summary>
     public class BackupRestoreTests : IDisposable
     {
-        const string Template = "/T:Server={0};Database={1};User ID={2};Password={3};";
+        const string Template = "Server={0};Database={1};User ID={2};Password={3};";
 
         readonly string stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
         readonly string data = Directory.CreateTempSubdirectory().FullName;
@@ -51,7 +51,7 @@ namespace BelmeFen.Tests
 
         string Query(string sql)
         {
-            var connectionString = string.Format(Template.Substring(3), server, "Orchard", "", "");
+            var connectionString = string.Format(Template, server, "Orchard", "", "");
             using (var connection = new SqlConnection(connectionString))
             {
                 connection.Open();
@@ -71,7 +71,7 @@ namespace BelmeFen.Tests
         [Fact]
         public void BackupWritesEachTableToItsFile()
         {
-            var printed = ProgramTests.Run("belmefen", stubs, data, "/S:" + server, "/D:Orchard", "/U:", "/O:" + output, Template);
+            var printed = ProgramTests.Run("belmefen", stubs, data, "/S:" + server, "/D:Orchard", "/U:", "/O:" + output, "/T:" + Template);
 
             Assert.Contains("Fruit", printed);
             Assert.Contains("Media Part", printed);
@@ -82,13 +82,13 @@ namespace BelmeFen.Tests
         [Fact]
         public void RestoreReplacesTheRowsOfTablesThatHaveAFile()
         {
-            ProgramTests.Run("belmefen", stubs, data, "/S:" + server, "/D:Orchard", "/U:", "/O:" + output, Template);
+            ProgramTests.Run("belmefen", stubs, data, "/S:" + server, "/D:Orchard", "/U:", "/O:" + output, "/T:" + Template);
             Query("UPDATE Fruit SET Name = 'pear'");
             Query("DELETE FROM [Media Part]");
             Query("CREATE TABLE Tree (Name TEXT)");
             Query("INSERT INTO Tree VALUES ('oak')");
 
-            var printed = ProgramTests.Run("quavara", stubs, data, "/S:" + server, "/D:Orchard", "/U:sa", "/P:secret", "/I:" + output, Template);
+            var printed = ProgramTests.Run("quavara", stubs, data, "/S:" + server, "/D:Orchard", "/U:sa", "/P:secret", "/I:" + output, "/T:" + Template);
 
             Assert.Equal("1|apple|2.5;2||3.25", Query("SELECT * FROM Fruit"));
             Assert.Equal("a/b.png", Query("SELECT * FROM [Media Part]"));
