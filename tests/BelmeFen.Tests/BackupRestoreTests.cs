@@ -68,10 +68,16 @@ namespace BelmeFen.Tests
             }
         }
 
+        // An empty /U: makes belmefen hand bcp the trusted -T login.
+        string Backup()
+        {
+            return ProgramTests.Run("belmefen", stubs, data, "/S:" + server, "/D:Orchard", "/U:", "/O:" + output, "/T:" + Template);
+        }
+
         [Fact]
         public void BackupWritesEachTableToItsFile()
         {
-            var printed = ProgramTests.Run("belmefen", stubs, data, "/S:" + server, "/D:Orchard", "/U:", "/O:" + output, "/T:" + Template);
+            var printed = Backup();
 
             Assert.Contains("Fruit", printed);
             Assert.Contains("Media Part", printed);
@@ -82,7 +88,7 @@ namespace BelmeFen.Tests
         [Fact]
         public void RestoreReplacesTheRowsOfTablesThatHaveAFile()
         {
-            ProgramTests.Run("belmefen", stubs, data, "/S:" + server, "/D:Orchard", "/U:", "/O:" + output, "/T:" + Template);
+            Backup();
             Query("UPDATE Fruit SET Name = 'pear'");
             Query("DELETE FROM [Media Part]");
             Query("CREATE TABLE Tree (Name TEXT)");
