@@ -69,9 +69,9 @@ namespace BelmeFen.Tests
         }
 
         // An empty /U: makes belmefen hand bcp the trusted -T login.
-        string Backup()
+        string Backup(string folder = null, bool succeeds = true)
         {
-            return ProgramTests.Run("belmefen", stubs, data, "/S:" + server, "/D:Orchard", "/U:", "/O:" + output, "/T:" + Template);
+            return ProgramTests.Run("belmefen", stubs, data, succeeds, "/S:" + server, "/D:Orchard", "/U:", "/O:" + (folder ?? output), "/T:" + Template);
         }
 
         [Fact]
@@ -94,7 +94,7 @@ namespace BelmeFen.Tests
             Query("CREATE TABLE Tree (Name TEXT)");
             Query("INSERT INTO Tree VALUES ('oak')");
 
-            var printed = ProgramTests.Run("quavara", stubs, data, "/S:" + server, "/D:Orchard", "/U:sa", "/P:secret", "/I:" + output, "/T:" + Template);
+            var printed = ProgramTests.Run("quavara", stubs, data, true, "/S:" + server, "/D:Orchard", "/U:sa", "/P:secret", "/I:" + output, "/T:" + Template);
 
             Assert.Equal("1|apple|2.5;2||3.25", Query("SELECT * FROM Fruit"));
             Assert.Equal("a/b.png", Query("SELECT * FROM [Media Part]"));
@@ -102,6 +102,18 @@ namespace BelmeFen.Tests
             Assert.Contains("Table Tree restore file not found.", printed);
             Assert.Contains("-P \"****\"", printed);
             Assert.DoesNotContain("secret", printed);
+        }
+
+        [Fact]
+        public void BcpFailuresAreReported()
+        {
+            Assert.Contains("bcp failed to copy table Fruit", Backup(Path.Combine(data, "missing"), false));
+
+            Backup();
+            File.WriteAllBytes(Path.Combine(output, "Fruit.txt"), Encoding.Unicode.GetBytes("pear\r\n"));
+            var printed = ProgramTests.Run("quavara", stubs, data, false, "/S:" + server, "/D:Orchard", "/U:", "/I:" + output, "/T:" + Template);
+
+            Assert.Contains("bcp failed to load table Fruit", printed);
         }
     }
 }

@@ -10,11 +10,12 @@ namespace BelmeFen.Tests
     public class ProgramTests
     {
         /// <summary>
-        /// Runs a built program (belmefen or quavara) and returns what it printed; it must exit 0.
+        /// Runs a built program (belmefen or quavara) and returns what it printed; it must exit 0,
+        /// or fail if it must not succeed.
         /// </summary>
-        public static string Run(string program, string stubs, string data, params string[] args)
+        public static string Run(string program, string stubs, string data, bool succeeds, params string[] args)
         {
-            var startInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+            var startInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program + ".dll"));
             foreach (var arg in args)
             {
@@ -29,9 +30,10 @@ namespace BelmeFen.Tests
 
             using (var process = Process.Start(startInfo))
             {
-                var output = process.StandardOutput.ReadToEnd();
+                var error = process.StandardError.ReadToEndAsync();
+                var output = process.StandardOutput.ReadToEnd() + error.Result;
                 Assert.True(process.WaitForExit(60000), program + " did not finish");
-                Assert.True(process.ExitCode == 0, program + " failed:\n" + output);
+                Assert.True(process.ExitCode == 0 == succeeds, program + " exited with " + process.ExitCode + ":\n" + output);
                 return output;
             }
         }
@@ -41,7 +43,7 @@ namespace BelmeFen.Tests
         [InlineData("quavara", "BelmeFen restore command-line")]
         public void HelpIsPrinted(string program, string title)
         {
-            Assert.Contains(title, Run(program, null, null, "/?"));
+            Assert.Contains(title, Run(program, null, null, true, "/?"));
         }
 
         [Fact]

@@ -110,12 +110,17 @@ namespace BelmeFen.Library.DB
             processInfo.RedirectStandardOutput = true;
             processInfo.RedirectStandardError = true;
 
-            var bcp = Process.Start(processInfo);
+            using var bcp = Process.Start(processInfo);
 
-            // Standard output is read to the end before waiting, so a full output pipe cannot
-            // block bcp while this process waits on it.
+            // Standard error is read alongside and standard output to the end before waiting, so
+            // a full pipe cannot block bcp while this process waits on it.
+            var error = bcp.StandardError.ReadToEndAsync();
             Console.WriteLine(bcp.StandardOutput.ReadToEnd());
             bcp.WaitForExit();
+            if (bcp.ExitCode != 0)
+            {
+                throw new InvalidOperationException(string.Format("bcp failed to copy table {0} (exit code {1}): {2}", table, bcp.ExitCode, error.Result));
+            }
         }
 
         // -w uses the Unicode character data type as the data format and is exported as UTF-16 little endian without BOM.

@@ -109,12 +109,18 @@ namespace BelmeFen.Library.DB
                 RedirectStandardError = true
             };
 
-            var proc = Process.Start(startInfo);
+            using var proc = Process.Start(startInfo);
             
-            // Standard output is read to the end before waiting, so bcp cannot stall on a full
-            // output pipe while this waits for it to exit.
+            // Standard error is read alongside and standard output to the end before waiting, so
+            // bcp cannot stall on a full pipe while this waits for it to exit.
+            var error = proc.StandardError.ReadToEndAsync();
             Console.WriteLine(proc.StandardOutput.ReadToEnd());
             proc.WaitForExit();
+            if (proc.ExitCode != 0)
+            {
+                // The rows are already deleted, so a failed load must not pass as a restore.
+                throw new InvalidOperationException(string.Format("bcp failed to load table {0} (exit code {1}): {2}", table, proc.ExitCode, error.Result));
+            }
         }
 
         static string GetWriteBcpParameters(string backupDirectory, string server, string database, string table, string user, string password)
