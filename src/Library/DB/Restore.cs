@@ -125,12 +125,12 @@ namespace BelmeFen.Library.DB
 
         static string GetWriteBcpParameters(string backupDirectory, string server, string database, string table, string user, string password)
         {
-            const string secureBcpPattern = "{3}.dbo.{4} in \"{5}\" -w -T -S {0}";
-            const string insecureBcpPattern = "{3}.dbo.{4} in \"{5}\" -w -U {1} -P {2} -S {0}";
+            const string trustedBcpPattern = "{3}.dbo.{4} in \"{5}\" -w -T -S {0}";
+            const string secureBcpPattern = "{3}.dbo.{4} in \"{5}\" -w -U {1} -P {2} -S {0}";
             // An empty user selects -T (trusted Windows login); otherwise -U and -P send SQL
             // credentials. -w loads Unicode character data, so the files must have been written
             // the same way.
-            var pattern = string.IsNullOrEmpty(user) ? secureBcpPattern : insecureBcpPattern;
+            var pattern = string.IsNullOrEmpty(user) ? trustedBcpPattern : secureBcpPattern;
             // Example: server .\SQLExpress, database Orchard, table Users, directory C:\backup, no
             // user gives "Orchard".dbo."Users" in "C:\backup\Users.txt" -w -T -S ".\SQLExpress"; each
             // value is quoted as Backup quotes it, so a name with a space stays one argument.
