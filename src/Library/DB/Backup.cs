@@ -22,10 +22,10 @@ namespace BelmeFen.Library.DB
         ///   "john",
         ///   "password",
         ///   @"C:\backups\server",
-        ///   @"Server=&lt;0&gt;,1433;Database=&lt;1&gt;;User ID=&lt;2&gt;;Password=&lt;3&gt;;Trusted_Connection=False;Encrypt=True;");
+        ///   @"Server={0},1433;Database={1};User ID={2};Password={3};Trusted_Connection=False;Encrypt=True;");
         ///
         /// will dump the tables into files like 
-        /// "@C:\backups\server\dbo.Orchard_Media_MediaPart.txt".
+        /// @"C:\backups\server\Orchard_Media_MediaPart.txt".
         /// </summary>
         /// <param name="server">the server, for example "tcp:server.database.windows.net"</param>
         /// <param name="database">the database, for example "Orchard"</param>
@@ -79,17 +79,17 @@ namespace BelmeFen.Library.DB
         /// BackupTable(
         ///   "server.database.windows.net",
         ///   "Orchard",
-        ///   "dbo.Orchard_Media_MediaPart",
+        ///   "Orchard_Media_MediaPart",
         ///   "john",
-        ///   "password"
+        ///   "password",
         ///   @"C:\backups\server")
         ///
         /// will dump the table into a file like 
-        /// "@C:\backups\server\dbo.Orchard_Media_MediaPart.txt".
+        /// @"C:\backups\server\Orchard_Media_MediaPart.txt".
         /// </summary>
         /// <param name="server">the server, for example "tcp:server.database.windows.net"</param>
         /// <param name="database">the database, for example "Orchard"</param>
-        /// <param name="table">the table to backup, for example "dbo.Orchard_Media_MediaPart"</param>
+        /// <param name="table">the table to backup, for example "Orchard_Media_MediaPart"</param>
         /// <param name="user">the user name used to log in</param>
         /// <param name="password">the password used to log in</param>
         /// <param name="output">the local output path, for example @"C:\backups\server"</param>
