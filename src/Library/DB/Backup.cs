@@ -143,7 +143,7 @@ namespace BelmeFen.Library.DB
             // A null or empty user switches bcp to -T, a trusted connection, and the password is
             // not passed.
             var bcpTemplate = string.IsNullOrEmpty(user) ? trustedBcpTemplate : secureBcpTemplate;
-            var parameters = string.Format(
+            return string.Format(
                 bcpTemplate,
                 QuoteArgument(server),
                 QuoteArgument(user),
@@ -151,8 +151,6 @@ namespace BelmeFen.Library.DB
                 QuoteArgument(database),
                 QuoteArgument(table),
                 QuoteArgument(Helpers.GetPath(backupDirectory, table)));
-
-            return parameters;
         }
 
         /// <summary>
